@@ -1,0 +1,8 @@
+namespace Syvonia.Agent.Core;
+
+/// <summary>
+/// Empty class with no members.
+/// </summary>
+public class Class1
+{
+}
