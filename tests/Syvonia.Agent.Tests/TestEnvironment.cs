@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Syvonia.Agent.Tests;
 
 /// <summary>
@@ -20,6 +22,16 @@ internal sealed class TestEnvironment : IDisposable
         _saved.TryAdd(name, Environment.GetEnvironmentVariable(name));
         Environment.SetEnvironmentVariable(name, value);
         return this;
+    }
+
+    /// <summary>
+    /// Writes the machine as the Windows stand-in's JSON file and points WINDOWS_HOST_STANDIN at it.
+    /// </summary>
+    public TestEnvironment WithWindowsHost(object machine)
+    {
+        var path = Path.Combine(Folder, "windows-host.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(machine));
+        return Set("WINDOWS_HOST_STANDIN", path);
     }
 
     public void Dispose()
