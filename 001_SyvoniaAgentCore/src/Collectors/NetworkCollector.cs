@@ -10,6 +10,8 @@ public sealed class NetworkCollector : INetworkCollector
 {
     private const string ConnectivityTestHost = "1.1.1.1";
     private const int ConnectivityTestPort = 443;
+    private const string ConnectivityTestHostEnvironmentVariable = "SYVONIA_AGENT_CONNECTIVITY_TEST_HOST";
+    private const string ConnectivityTestPortEnvironmentVariable = "SYVONIA_AGENT_CONNECTIVITY_TEST_PORT";
     private static readonly TimeSpan ConnectivityTimeout = TimeSpan.FromSeconds(3);
 
     public async Task<NetworkScanResult> CollectAsync(CancellationToken cancellationToken = default)
@@ -157,8 +159,13 @@ public sealed class NetworkCollector : INetworkCollector
 
         try
         {
+            var host = Environment.GetEnvironmentVariable(ConnectivityTestHostEnvironmentVariable);
+            var port = int.TryParse(Environment.GetEnvironmentVariable(ConnectivityTestPortEnvironmentVariable), out var configuredPort)
+                ? configuredPort
+                : ConnectivityTestPort;
+
             using var tcpClient = new TcpClient();
-            await tcpClient.ConnectAsync(ConnectivityTestHost, ConnectivityTestPort, timeoutSource.Token);
+            await tcpClient.ConnectAsync(string.IsNullOrWhiteSpace(host) ? ConnectivityTestHost : host, port, timeoutSource.Token);
             return tcpClient.Connected;
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
