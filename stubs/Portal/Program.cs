@@ -10,7 +10,6 @@ var app = WebApplication.CreateBuilder(args).Build();
 var enrollmentCode = Environment.GetEnvironmentVariable("PORTAL_ENROLLMENT_CODE");
 var tokens = new ConcurrentDictionary<string, string>();
 var pairings = new ConcurrentDictionary<string, Pairing>();
-var reports = new ConcurrentQueue<JsonElement>();
 
 string IssueToken(string installationId)
 {
@@ -89,7 +88,6 @@ app.MapPost("/api/agent/reports", (HttpRequest request, JsonElement report) =>
         return Results.Unauthorized();
     }
 
-    reports.Enqueue(report);
     Console.WriteLine(
         $"Report {report.GetProperty("reportId")} from {report.GetProperty("computerName")}: " +
         $"overall score {report.GetProperty("healthScore").GetProperty("overallScore")}");
