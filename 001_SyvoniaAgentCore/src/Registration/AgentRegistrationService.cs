@@ -171,7 +171,8 @@ public sealed class AgentRegistrationService : IAgentRegistrationService
 
             return true;
         }
-        catch (HttpRequestException exception)
+        catch (Exception exception) when (exception is HttpRequestException ||
+                                          (exception is TaskCanceledException && !cancellationToken.IsCancellationRequested))
         {
             _logger.LogWarning(
                 exception,
