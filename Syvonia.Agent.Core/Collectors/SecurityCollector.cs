@@ -127,7 +127,7 @@ public sealed class SecurityCollector : ISecurityCollector
     private static FirewallState CollectFirewallState(CancellationToken cancellationToken)
     {
         var isEnabled = false;
-        var enabledProfiles = new List<string>();
+        var enabledProductNames = new List<string>();
 
         try
         {
@@ -152,7 +152,7 @@ public sealed class SecurityCollector : ISecurityCollector
                     continue;
                 }
 
-                enabledProfiles.Add(displayName);
+                enabledProductNames.Add(displayName);
             }
         }
         catch (ManagementException)
@@ -170,8 +170,8 @@ public sealed class SecurityCollector : ISecurityCollector
             return new FirewallState(false, "Unavailable");
         }
 
-        var status = enabledProfiles.Count > 0
-            ? string.Join(", ", enabledProfiles.Distinct())
+        var status = enabledProductNames.Count > 0
+            ? string.Join(", ", enabledProductNames.Distinct())
             : isEnabled
                 ? "Enabled"
                 : "Disabled";

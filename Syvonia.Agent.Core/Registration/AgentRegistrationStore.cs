@@ -136,7 +136,7 @@ public sealed class AgentRegistrationStore : IAgentRegistrationStore
     {
         // Per-user local data, matching the CurrentUser DPAPI scope; a different account reads
         // from its own folder.
-        var commonPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-        return Path.Combine(commonPath, "Syvonia", "Agent", "registration.dat");
+        var localApplicationDataPath = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+        return Path.Combine(localApplicationDataPath, "Syvonia", "Agent", "registration.dat");
     }
 }
